@@ -36,7 +36,7 @@ public class RaldaVelPlugin : TerrariaPlugin
     private class Config
     {
         [JsonPropertyName("api_key")]
-        public string ApiKey { get; set; } = "your-api-key";
+        public string ApiKey { get; set; } = Placeholder;
 
         [JsonPropertyName("site_url")]
         public string SiteUrl { get; set; } = "https://raldavel.example";
